@@ -10,13 +10,13 @@ namespace AdvancedInstallerCustomActions
         [CustomAction]
         public static ActionResult PersistLoggingRelatedInformation(Session session)
         {
-            return ActionResult.Success;
+            return new LogInstallFlowImplementation().PersistLoggingRelatedInformation(new SessionWrapper(session));
         }
 
         [CustomAction]
         public static ActionResult LogInstallStarted(Session session)
         {
-            return ActionResult.Success;
+            return new LogInstallFlowImplementation().LogInstallStarted(new SessionWrapper(session));
         }
     }
 }
