@@ -71,7 +71,10 @@ namespace AdvancedInstallerCustomActions
                             productIds.Add(productIdForCurrentlyRunningProcess);
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        session.Log($"Cannot get the product id of a running Lorvino process. {ex.GetType()} - {ex.Message}");
+                    }
                 }
 
                 return productIds;
