@@ -36,7 +36,7 @@ namespace AdvancedInstallerCustomActions
         static LogInstallFlowImplementation()
         {
             Client = new HttpClient();
-            System.Net.ServicePointManager.SecurityProtocol =
+            ServicePointManager.SecurityProtocol =
                 SecurityProtocolType.Tls
                 | SecurityProtocolType.Tls11
                 | SecurityProtocolType.Tls12;
@@ -113,7 +113,7 @@ namespace AdvancedInstallerCustomActions
                                           Client.SendAsync(request).Result.EnsureSuccessStatusCode();
                                           return true;
                                       },
-                                      session, $"Connection to the internet is probably down");
+                                      session, "Connection to the internet is probably down");
 
             var currentLanguage = CultureInfo.CurrentUICulture.Name.Replace("-", "_");
             var clientTime = (long)ToMillisecondsFrom1970(DateTime.UtcNow);
@@ -129,8 +129,7 @@ namespace AdvancedInstallerCustomActions
                 }
             };
 
-            var serializedLogLine = SerializeLog(logLine);
-            return serializedLogLine;
+            return SerializeLog(logLine);
         }
 
         public virtual void LogOrSaveForLater(SessionWrapper session, string type, string eventType, long schemaId, string eventName)
