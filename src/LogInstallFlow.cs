@@ -1,7 +1,4 @@
 using Microsoft.Deployment.WindowsInstaller;
-using System.Net.Http;
-using System.Runtime.Serialization.Json;
-using Microsoft.Win32;
 
 namespace AdvancedInstallerCustomActions
 {
